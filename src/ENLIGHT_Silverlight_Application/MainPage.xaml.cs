@@ -247,10 +247,10 @@ namespace ENLIGHT_Silverlight_Application
             if (request.Method != string.Empty)
             {
                 request.ContentType = "application/octet-stream";
-                request.ContentLength = data.Length;
+                if (request.Method != "DELETE")
+                    request.ContentLength = data.Length;
 
-                // ContentLength comes from the file even for DELETE. The body is written only for
-                // POST and PUT.
+                // ContentLength comes from the file, and the body is written, only for POST and PUT.
                 request.BeginGetRequestStream((requestAsyncResult) =>
                 {
                     HttpWebRequest req = requestAsyncResult.AsyncState as HttpWebRequest;
