@@ -118,10 +118,10 @@ namespace System.Windows
         {
             string[] parts = binding.Substring(9).TrimEnd('}').Split(',').Select(s => s.Trim()).ToArray();
             object source = root.Names[parts.First(s => s.StartsWith("ElementName=")).Substring(12)];
-            string path = parts[0];
-            Set(target, property, PathValue(source, path));
+            void Update() => Set(target, property, PathValue(source, parts[0]));
+            Update();
             if (source is INotifyPropertyChanged notifying)
-                notifying.PropertyChanged += (s, e) => Set(target, property, PathValue(source, path));
+                notifying.PropertyChanged += (s, e) => Update();
         }
 
         static void Set(object target, PropertyInfo property, object value)
