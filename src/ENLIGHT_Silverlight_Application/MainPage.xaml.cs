@@ -60,6 +60,8 @@ namespace ENLIGHT_Silverlight_Application
             // HttpWebRequest callbacks in createButton_Click have to use Dispatcher instead.
             client.DownloadStringCompleted += (s, ev) =>
             {
+                loadingTextBlock.Visibility = System.Windows.Visibility.Collapsed;
+
                 var doc = XDocument.Parse(ev.Result);
 
                 // This query is lazy. Each Sensor element is parsed only when the ListBox
@@ -74,12 +76,10 @@ namespace ENLIGHT_Silverlight_Application
                                            MaximumValue = Convert.ToDouble(n.Element("MaximumValue").Value), 
                                            NumberOfPoints = Convert.ToInt32(n.Element("NumberOfPoints").Value)
                                        };
-
-                loadingTextBlock.Visibility = System.Windows.Visibility.Collapsed;
             };
 
             // The filter parameter is left out entirely when the box is empty.
-            string requestString = "Archive/Sensors?summary=false" + (string.IsNullOrEmpty(filterTextBox.Text) ? "" : "&filter=" + filterTextBox.Text);
+            string requestString = "Archive/Sensors?summary=false" + (string.IsNullOrEmpty(filterTextBox.Text) ? "" : "&filter=" + Uri.EscapeDataString(filterTextBox.Text));
 
             // A page loaded from a file URL cannot resolve relative URIs, so requests go to a
             // fixed local server instead.
@@ -95,11 +95,15 @@ namespace ENLIGHT_Silverlight_Application
             {
                 loadingTextBlock.Visibility = System.Windows.Visibility.Visible;
                 textBox1.Text = string.Empty;
+                // The reply is labelled with the sensor asked for, even if the selection changes.
+                object sensorName = listBox1.SelectedValue;
 
                 WebClient client = new WebClient();
 
                 client.DownloadStringCompleted += (s, ev) =>
                 {
+                    loadingTextBlock.Visibility = System.Windows.Visibility.Collapsed;
+
                     var doc = XDocument.Parse(ev.Result);
 
                     // The payload is the base64 text of the first element. Its first half holds
@@ -150,11 +154,9 @@ namespace ENLIGHT_Silverlight_Application
 
                     textBox1.Text = sb.ToString();
 
-                    loadingTextBlock.Visibility = System.Windows.Visibility.Collapsed;
+                    textBlock1.Text = sensorName.ToString();
 
-                    textBlock1.Text = listBox1.SelectedValue.ToString();
-
-                    series1.LegendLabel = listBox1.SelectedValue.ToString();
+                    series1.LegendLabel = sensorName.ToString();
                 };
 
                 client.Encoding = Encoding.UTF8;
@@ -213,6 +215,9 @@ namespace ENLIGHT_Silverlight_Application
         /// </summary>
         private void createButton_Click(object sender, RoutedEventArgs e)
         {
+            if (openFileDialog == null || openFileDialog.File == null)
+                return;
+
             loadingTextBlock.Visibility = System.Windows.Visibility.Visible;
 
             byte[] data;
@@ -230,9 +235,9 @@ namespace ENLIGHT_Silverlight_Application
 
             Uri host = App.Current.Host.Source;
 
-            // With an absolute host source, requests go to a fixed local server; otherwise the
+            // A page loaded from a file URL sends requests to a fixed local server; otherwise the
             // path is resolved against the host.
-            if (host.IsAbsoluteUri)
+            if (host.IsFile)
                 request = WebRequest.Create("http://127.0.0.1/ENLIGHT/Files/" + fileTextBox.Text) as HttpWebRequest;
             else
                 request = WebRequest.Create(new Uri(host, "Files/" + fileTextBox.Text)) as HttpWebRequest;
@@ -255,12 +260,10 @@ namespace ENLIGHT_Silverlight_Application
                 {
                     HttpWebRequest req = requestAsyncResult.AsyncState as HttpWebRequest;
 
-                    if (req.Method != "DELETE")
+                    using (Stream stream = req.EndGetRequestStream(requestAsyncResult))
                     {
-                        using (Stream stream = req.EndGetRequestStream(requestAsyncResult))
-                        {
+                        if (req.Method != "DELETE")
                             stream.Write(data, 0, data.Length);
-                        }
                     }
 
                     // Response callbacks run off the UI thread, so the indicator change is
@@ -269,7 +272,16 @@ namespace ENLIGHT_Silverlight_Application
                     {
                         HttpWebRequest req2 = responseAsyncResponse.AsyncState as HttpWebRequest;
 
-                        WebResponse response = req2.EndGetResponse(responseAsyncResponse);
+                        try
+                        {
+                            WebResponse response = req2.EndGetResponse(responseAsyncResponse);
+                            response.Close();
+                        }
+                        catch (WebException ex)
+                        {
+                            // The failure is thrown again on the UI thread, where App reports it.
+                            Dispatcher.BeginInvoke(() => { throw ex; });
+                        }
 
                         Dispatcher.BeginInvoke(() => loadingTextBlock.Visibility = System.Windows.Visibility.Collapsed);
                     }, req);

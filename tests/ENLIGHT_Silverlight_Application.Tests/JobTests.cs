@@ -179,26 +179,50 @@ namespace ENLIGHT_Silverlight_Application.Tests
             Assert.Equal(Visibility.Collapsed, Find<TextBlock>("loadingTextBlock").Visibility);
         }
 
-        [Fact]
-        public void UnhandledErrorIsReportedThroughTheBrowser()
+        /// <summary>
+        /// Clicks and gives what the page printed, once Loading... is hidden.
+        /// </summary>
+        string Printed(string name)
         {
             StringWriter console = new StringWriter();
             TextWriter output = Console.Out;
             Console.SetOut(console);
-            Console.SetIn(new StringReader("\n"));
             try
             {
-                // Browse is cancelled, so Create has no file.
-                OnUI(Find<Button>("button4").RaiseClick);
-                OnUI(Find<Button>("createButton").RaiseClick);
+                Click(name);
                 Deployment.Current.Dispatcher.WaitIdle();
             }
             finally
             {
                 Console.SetOut(output);
             }
+            Assert.Equal(Visibility.Collapsed, Find<TextBlock>("loadingTextBlock").Visibility);
+            return console.ToString();
+        }
 
-            Assert.Contains("[browser script] throw new Error(\"Unhandled Error in Silverlight Application " + new NullReferenceException().Message, console.ToString());
+        [Fact]
+        public void UnhandledErrorIsReportedThroughTheBrowser()
+        {
+            // Browse is cancelled, so Create has no file and sends nothing.
+            Console.SetIn(new StringReader("\n"));
+            Click("button4");
+            Assert.DoesNotContain("[browser script]", Printed("createButton"));
+
+            Select("Temperature");
+            Console.SetIn(new StringReader(typeof(App).Assembly.Location + "\n"));
+            Click("button4");
+            Uri source = started.App.Host.Source;
+            // No server runs where this page now comes from.
+            started.App.Host.Source = new Uri("http://127.0.0.1:1/ENLIGHT/ENLIGHT_Silverlight_Application.xap");
+            try
+            {
+                foreach (string button in new[] { "button2", "createButton", "button1" })
+                    Assert.Contains("[browser script] throw new Error(\"Unhandled Error in Silverlight Application ", Printed(button));
+            }
+            finally
+            {
+                started.App.Host.Source = source;
+            }
         }
     }
 }
