@@ -32,7 +32,7 @@ namespace ENLIGHT_Silverlight_Application
 
         private Sensor mSensor;
         /// <summary>
-        /// Raises PropertyChanged so the statistics TextBlocks, bound through ElementName=Foo,
+        /// Raises PropertyChanged so the statistics TextBlocks, bound through ElementName=mainPage,
         /// refresh when a new sensor is set.
         /// </summary>
         public Sensor Sensor
