@@ -268,13 +268,13 @@ namespace ENLIGHT_Silverlight_Application
 
                     // Response callbacks run off the UI thread, so the indicator change is
                     // marshalled through Dispatcher.
-                    request.BeginGetResponse((responseAsyncResponse) =>
+                    request.BeginGetResponse((responseAsyncResult) =>
                     {
-                        HttpWebRequest req2 = responseAsyncResponse.AsyncState as HttpWebRequest;
+                        HttpWebRequest req2 = responseAsyncResult.AsyncState as HttpWebRequest;
 
                         try
                         {
-                            WebResponse response = req2.EndGetResponse(responseAsyncResponse);
+                            WebResponse response = req2.EndGetResponse(responseAsyncResult);
                             response.Close();
                         }
                         catch (WebException ex)
